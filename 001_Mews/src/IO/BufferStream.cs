@@ -152,6 +152,38 @@ namespace Mews.IO
         }
 
         /// <summary>
+        /// Gets the read buffer, made over the wrapped stream on first use.
+        /// </summary>
+        internal ReadBuffer ReadBuffer
+        {
+            get
+            {
+                if (this.readBuffer == null)
+                {
+                    this.readBuffer = new ReadBuffer(this.stream, this.bufferSize);
+                }
+
+                return this.readBuffer;
+            }
+        }
+
+        /// <summary>
+        /// Gets the write buffer, made over the wrapped stream on first use.
+        /// </summary>
+        internal WriteBuffer WriteBuffer
+        {
+            get
+            {
+                if (this.writeBuffer == null)
+                {
+                    this.writeBuffer = new WriteBuffer(this.stream, this.bufferSize);
+                }
+
+                return this.writeBuffer;
+            }
+        }
+
+        /// <summary>
         /// Returns <c>true</c> if the instance was disposed.
         /// </summary>
         /// <value><c>true</c> if the instance was disposed; otherwise, <c>false</c>.</value>
@@ -288,6 +320,78 @@ namespace Mews.IO
         protected byte[] GetBuffer()
         {
             return this.buffer;
+        }
+    }
+
+
+    /// <summary>
+    /// A buffer that is filled from a stream and read from its <see cref="Index"/>.
+    /// </summary>
+    internal sealed class ReadBuffer : Buffer
+    {
+        /// <summary>
+        /// The stream the buffer is filled from.
+        /// </summary>
+        private readonly Stream stream;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ReadBuffer"/> class.
+        /// </summary>
+        /// <param name="stream">The stream the buffer is filled from.</param>
+        /// <param name="bufferSize">The size of the buffer.</param>
+        internal ReadBuffer(Stream stream, int bufferSize)
+            : base(bufferSize)
+        {
+            this.stream = stream;
+        }
+
+        /// <summary>
+        /// Gets or sets the index of the next byte to read.
+        /// </summary>
+        internal int Index { get; set; }
+
+        /// <summary>
+        /// Reads the next bytes of the stream into the buffer.
+        /// </summary>
+        /// <returns><c>false</c> if the end of the stream was reached.</returns>
+        internal bool Fill()
+        {
+            this.Index = 0;
+            this.Count = this.stream.Read(this.GetBuffer(), 0, this.Capacity);
+            return this.Count > 0;
+        }
+    }
+
+    /// <summary>
+    /// A buffer that is written to and flushed into a stream.
+    /// </summary>
+    internal sealed class WriteBuffer : Buffer
+    {
+        /// <summary>
+        /// The stream the buffer is flushed into.
+        /// </summary>
+        private readonly Stream stream;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="WriteBuffer"/> class.
+        /// </summary>
+        /// <param name="stream">The stream the buffer is flushed into.</param>
+        /// <param name="bufferSize">The size of the buffer.</param>
+        internal WriteBuffer(Stream stream, int bufferSize)
+            : base(bufferSize)
+        {
+            this.stream = stream;
+        }
+
+        /// <summary>
+        /// Writes the buffered bytes to the stream and empties the buffer.
+        /// </summary>
+        /// <returns>Always <c>true</c>.</returns>
+        internal bool Flush()
+        {
+            this.stream.Write(this.GetBuffer(), 0, this.Count);
+            this.Count = 0;
+            return true;
         }
     }
 
