@@ -7,7 +7,7 @@ namespace Mews
     {
         public void Accept(IVisitor<TBase> visitor)
         {
-            VisitableHelper.AcceptImpl<TDerived, TBase>(this, visitor);
+            VisitableHelper.Accept<TDerived, TBase>(this, visitor);
         }
 
         protected Visitable()

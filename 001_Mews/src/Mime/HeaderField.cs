@@ -5,7 +5,7 @@ namespace Mews.Mime {
 	/// <summary>
 	/// A single header field.
 	/// </summary>
-	public abstract class HeaderField : IVisitable<HeaderField> {
+	public abstract class HeaderField : IVisitable<HeaderField>, IHeaderField {
 		readonly string name;
 
 		public string Name {
@@ -25,5 +25,9 @@ namespace Mews.Mime {
 
 		public abstract void Accept(IVisitor<HeaderField> visitor);
 		internal abstract void WriteTo(Stream stream);
+
+		void IVisitable<IHeaderField>.Accept(IVisitor<IHeaderField> visitor) {
+			visitor.OnVisit(this);
+		}
 	}
 }

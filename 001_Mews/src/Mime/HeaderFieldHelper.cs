@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Mews.Mime {
+	/// <summary>
+	/// A piece of a field body to write; one that may be encoded is written as RFC 2047 encoded
+	/// words when it is not ASCII.
+	/// </summary>
+	sealed class HeaderFieldBodyPart {
+		readonly string text;
+		readonly bool mayBeEncoded;
+
+		internal HeaderFieldBodyPart(string text, bool mayBeEncoded) {
+			this.text = text;
+			this.mayBeEncoded = mayBeEncoded;
+		}
+
+		internal string Text {
+			get { return text; }
+		}
+
+		internal bool MayBeEncoded {
+			get { return mayBeEncoded; }
+		}
+	}
+
+	/// <summary>
+	/// Writes header fields, folded at white space so that lines stay within 78 characters where
+	/// they can.
+	/// </summary>
+	static class HeaderFieldHelper {
+		const int MaxLineLength = 78;
+
+		// An encoded word is at most 75 characters: "=?utf-8?B?" and "?=" around 60 base64
+		// characters, that is 45 bytes.
+		const int MaxEncodedBytesPerWord = 45;
+
+		internal static void FoldHeaderField(string name, HeaderFieldBodyPart[] parts, Stream stream) {
+			var body = new StringBuilder();
+			foreach (var part in parts) {
+				if (part == null || string.IsNullOrEmpty(part.Text)) {
+					continue;
+				}
+
+				body.Append(part.MayBeEncoded && part.Text.Any(c => c > '~') ? Encode(part.Text) : part.Text);
+			}
+
+			var output = new StringBuilder(name + ":");
+			var lineLength = output.Length;
+			foreach (var word in body.ToString().Split(' ')) {
+				// Each word goes on the line after a space, or starts a new folded line.
+				if (lineLength + 1 + word.Length > MaxLineLength && lineLength > name.Length + 1) {
+					output.Append("\r\n");
+					lineLength = 0;
+				}
+
+				output.Append(' ').Append(word);
+				lineLength += 1 + word.Length;
+			}
+
+			output.Append("\r\n");
+			var bytes = Encoding.UTF8.GetBytes(output.ToString());
+			stream.Write(bytes, 0, bytes.Length);
+		}
+
+		/// <summary>
+		/// The encoded words are separated by spaces, which a reader drops between encoded words.
+		/// </summary>
+		static string Encode(string text) {
+			var words = new List<string>();
+			int start = 0;
+			while (start < text.Length) {
+				int length = 0;
+				while (start + length < text.Length) {
+					int next = char.IsHighSurrogate(text[start + length]) && start + length + 1 < text.Length ? 2 : 1;
+					if (Encoding.UTF8.GetByteCount(text.Substring(start, length + next)) > MaxEncodedBytesPerWord) {
+						break;
+					}
+
+					length += next;
+				}
+
+				words.Add("=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text.Substring(start, length))) + "?=");
+				start += length;
+			}
+
+			return string.Join(" ", words.ToArray());
+		}
+	}
+}
