@@ -1,0 +1,12 @@
+namespace Mews.Text
+{
+    using System.Globalization;
+
+    internal static class StringHelper
+    {
+        internal static string ToString(long value)
+        {
+            return value.ToString(CultureInfo.InvariantCulture);
+        }
+    }
+}
