@@ -2,11 +2,11 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 using Mews.Mime;
+using Message = Mews.Mime.Message;
 using System.IO;
 using System.ComponentModel;
 using Mews.Application.Properties;
 using System.Globalization;
-using Mews.Application.Controls;
 
 namespace Mews.Application
 {

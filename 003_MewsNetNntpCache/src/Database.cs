@@ -60,6 +60,15 @@ namespace Mews.Net.Nntp.Cache
 			}
 		}
 
+		/// <summary>The longest subject that an outbound article keeps.</summary>
+		public int OutboundArticleSubjectMaxLength
+		{
+			get
+			{
+				return this.outboundArticleUpdater.SubjectMaxLength;
+			}
+		}
+
 		/// <exception cref="ArgumentException">The name is empty or longer than its column.</exception>
 		public IHost AddHost(string name)
 		{
