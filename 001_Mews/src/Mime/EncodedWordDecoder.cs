@@ -7,18 +7,19 @@ using System.Text.RegularExpressions;
 namespace Mews.Mime {
 	/// <summary>
 	/// Decodes the RFC 2047 encoded words (B and Q) of a field body; text outside them is kept as
-	/// it is, read as UTF-8. White space between two encoded words is dropped.
+	/// it is, read as UTF-8. White space between two encoded words is dropped. A word longer than
+	/// the longest encoded word, or with a longer charset name, is left as it is.
 	/// </summary>
 	sealed class EncodedWordDecoder {
 		static readonly Regex encodedWord = new Regex(@"=\?([^?\s]+)\?([BbQq])\?([^?\s]*)\?=", RegexOptions.CultureInvariant);
-		readonly List<byte> bytes;
-		readonly List<bool> literal;
+		readonly List<byte> bytes = new List<byte>();
+		readonly List<bool> literal = new List<bool>();
+		readonly int maxEncodedWordLength;
+		readonly int maxCharsetLength;
 
-		/// <param name="capacity">The bytes expected, as a start for the buffer.</param>
-		/// <param name="literalCapacity">Unused beyond a start for the buffer of literal flags.</param>
-		internal EncodedWordDecoder(int capacity, int literalCapacity) {
-			bytes = new List<byte>(capacity);
-			literal = new List<bool>(Math.Max(capacity, literalCapacity));
+		internal EncodedWordDecoder(int maxEncodedWordLength, int maxCharsetLength) {
+			this.maxEncodedWordLength = maxEncodedWordLength;
+			this.maxCharsetLength = maxCharsetLength;
 		}
 
 		/// <param name="ev">The next byte of the field body.</param>
@@ -34,7 +35,7 @@ namespace Mews.Mime {
 			int position = 0;
 			bool lastWasEncodedWord = false;
 			for (var match = encodedWord.Match(text); match.Success; match = match.NextMatch()) {
-				if (literal.GetRange(match.Index, match.Length).Contains(true)) {
+				if (match.Length > maxEncodedWordLength || match.Groups[1].Length > maxCharsetLength || literal.GetRange(match.Index, match.Length).Contains(true)) {
 					continue;
 				}
 

@@ -47,6 +47,7 @@ namespace Mews.Tests.Mime
         [Theory]
         [InlineData("=?iso-8859-1?B?R3L832U=?= =?utf-8?q?_und_mehr?=", "Grüße und mehr")]
         [InlineData("a =?unknown?Q?x?= b", "a =?unknown?Q?x?= b")]
+        [InlineData("=?utf-8?Q?xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx?=", "=?utf-8?Q?xxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxxx?=")]
         [InlineData("(not a comment) \"quoted\" text", "(not a comment) \"quoted\" text")]
         public void UnstructuredFieldsDecodeEncodedWordsAndKeepTheRest(string body, string expected)
         {
