@@ -117,7 +117,6 @@ namespace Mews.Net.Nntp
                 this.currentResponseStream.Dispose();
             }
 
-            this.currentResponseStream = null;
             this.currentResponseStream = new ResponseStream(this.input, encoding, wordCount, successCodes, command.IsMultilineResponse, command.ThrowOnError);
             return this.currentResponseStream;
         }
