@@ -50,15 +50,18 @@ namespace Mews.Mime {
 
 			var output = new StringBuilder(name + ":");
 			var lineLength = output.Length;
+			var lineHasWord = false;
 			foreach (var word in body.ToString().Split(' ')) {
-				// Each word goes on the line after a space, or starts a new folded line.
-				if (lineLength + 1 + word.Length > MaxLineLength && lineLength > name.Length + 1) {
+				// Each word goes on the line after a space, or starts a new folded line; a word
+				// longer than a line stays whole.
+				if (lineLength + 1 + word.Length > MaxLineLength && lineHasWord) {
 					output.Append("\r\n");
 					lineLength = 0;
 				}
 
 				output.Append(' ').Append(word);
 				lineLength += 1 + word.Length;
+				lineHasWord = true;
 			}
 
 			output.Append("\r\n");
