@@ -16,6 +16,7 @@ namespace Mews.Mime {
 		bool inAngleBrackets;
 		bool hadAngleBrackets;
 		string groupName;
+		int groupStart;
 
 		internal AddressListHeaderFieldBodyProcessor(string fieldName) {
 			result = new AddressListHeaderField(fieldName);
@@ -38,6 +39,7 @@ namespace Mews.Mime {
 				case (byte)':':
 					if (!inAngleBrackets && groupName == null) {
 						groupName = Decode(text);
+						groupStart = result.Addresses.Count;
 						text.Clear();
 					} else {
 						text.Add(ev);
@@ -73,7 +75,7 @@ namespace Mews.Mime {
 
 		internal override HeaderField GetHeaderField() {
 			AddAddress(false);
-			if (groupName != null && result.Addresses.Count == 0) {
+			if (groupName != null && result.Addresses.Count == groupStart) {
 				result.Addresses.Add(new Address(groupName));
 			}
 
@@ -90,8 +92,12 @@ namespace Mews.Mime {
 			var name = hadAngleBrackets ? Decode(displayName) : Decode(comment).Trim('(', ')', ' ');
 			if (email.Length > 0 || name.Length > 0) {
 				result.Addresses.Add(new Address(name.Length == 0 ? null : name, email.Length == 0 ? null : email));
-			} else if (endsGroup && groupName != null && result.Addresses.Count == 0) {
+			} else if (endsGroup && groupName != null && result.Addresses.Count == groupStart) {
 				result.Addresses.Add(new Address(groupName));
+			}
+
+			if (endsGroup) {
+				groupName = null;
 			}
 
 			displayName.Clear();

@@ -1,5 +1,3 @@
-using System;
-
 namespace Mews.Mime {
 	/// <summary>
 	/// Receives the bytes of one field body, told apart as normal, quoted and comment bytes, and
@@ -15,11 +13,11 @@ namespace Mews.Mime {
 		/// Picks the processor by field name, ignoring case.
 		/// </summary>
 		internal static HeaderFieldBodyProcessor GetProcessor(string fieldName) {
-			if (fieldName.StartsWith("Content-", StringComparison.OrdinalIgnoreCase)) {
-				return new ParameterizedHeaderFieldBodyProcessor(fieldName);
-			}
-
 			switch (fieldName.ToLowerInvariant()) {
+				case "content-type":
+				case "content-transfer-encoding":
+				case "content-disposition":
+					return new ParameterizedHeaderFieldBodyProcessor(fieldName);
 				case "date":
 					return new DateHeaderFieldBodyProcessor(fieldName);
 				case "references":

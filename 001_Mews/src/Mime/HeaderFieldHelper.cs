@@ -28,15 +28,14 @@ namespace Mews.Mime {
 	}
 
 	/// <summary>
-	/// Writes header fields, folded at white space so that lines stay within 78 characters where
-	/// they can.
+	/// Writes header fields, folded at white space so that lines stay within 76 characters where
+	/// they can, as RFC 2047 asks of a line that holds an encoded word.
 	/// </summary>
 	static class HeaderFieldHelper {
-		const int MaxLineLength = 78;
+		const int MaxLineLength = 76;
 
-		// An encoded word is at most 75 characters: "=?utf-8?B?" and "?=" around 60 base64
-		// characters, that is 45 bytes.
-		const int MaxEncodedBytesPerWord = 45;
+		// "=?utf-8?B?" and "?=" around the base64 characters.
+		const int EncodedWordOverhead = 12;
 
 		internal static void FoldHeaderField(string name, HeaderFieldBodyPart[] parts, Stream stream) {
 			var body = new StringBuilder();
@@ -45,7 +44,9 @@ namespace Mews.Mime {
 					continue;
 				}
 
-				body.Append(part.MayBeEncoded && part.Text.Any(c => c > '~') ? Encode(part.Text) : part.Text);
+				// An encoded part that starts the body begins on the field name's line; any other is
+				// sized to begin a folded line.
+				body.Append(part.MayBeEncoded && part.Text.Any(c => c > '~') ? Encode(part.Text, body.Length == 0 ? name.Length + 2 : 1) : part.Text);
 			}
 
 			var output = new StringBuilder(name + ":");
@@ -71,15 +72,19 @@ namespace Mews.Mime {
 
 		/// <summary>
 		/// The encoded words are separated by spaces, which a reader drops between encoded words.
+		/// The first word fits a line after column characters, each later one a folded line.
 		/// </summary>
-		static string Encode(string text) {
+		static string Encode(string text, int column) {
 			var words = new List<string>();
 			int start = 0;
 			while (start < text.Length) {
+				// Each 3 bytes take 4 base64 characters; a word holds at least one character.
+				int maxBytes = Math.Max((MaxLineLength - column - EncodedWordOverhead) / 4 * 3, 4);
+				column = 1;
 				int length = 0;
 				while (start + length < text.Length) {
 					int next = char.IsHighSurrogate(text[start + length]) && start + length + 1 < text.Length ? 2 : 1;
-					if (Encoding.UTF8.GetByteCount(text.Substring(start, length + next)) > MaxEncodedBytesPerWord) {
+					if (Encoding.UTF8.GetByteCount(text.Substring(start, length + next)) > maxBytes) {
 						break;
 					}
 

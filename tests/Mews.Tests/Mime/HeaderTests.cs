@@ -59,13 +59,31 @@ namespace Mews.Tests.Mime
         {
             var header = Header.Parse(ToStream(
                 "To: =?utf-8?Q?J=C3=B6rg?= <j@x>, k@x (Kay), plain@x\r\n" +
-                "Cc: undisclosed-recipients:;\r\n\r\n"));
+                "Cc: undisclosed-recipients:;\r\n" +
+                "Bcc: A Group: a@example.com;, B Group: b@example.com;\r\n" +
+                "Resent-To: One: a@x;, Two:;, c@x\r\n\r\n"));
 
             Assert.Equal(
                 new[] { new Address("Jörg", "j@x"), new Address("Kay", "k@x"), new Address(null, "plain@x") },
                 ((AddressListHeaderField)header.Fields["To"].Single()).Addresses);
             Assert.Equal(new Address("undisclosed-recipients"), ((AddressListHeaderField)header.Fields["Cc"].Single()).Addresses.Single());
             Assert.Equal("Jörg <j@x>, k@x (Kay), plain@x", ((UnstructuredHeaderField)header.Fields["To"].Single()).Body);
+            Assert.Equal(
+                new[] { new Address(null, "a@example.com"), new Address(null, "b@example.com") },
+                ((AddressListHeaderField)header.Fields["Bcc"].Single()).Addresses);
+            Assert.Equal(
+                new[] { new Address(null, "a@x"), new Address("Two"), new Address(null, "c@x") },
+                ((AddressListHeaderField)header.Fields["Resent-To"].Single()).Addresses);
+        }
+
+        [Theory]
+        [InlineData("Content-Description: A photo of =?utf-8?Q?M=C3=BCnchen?= at night", "A photo of München at night")]
+        [InlineData("Content-Description: one; two=2", "one; two=2")]
+        public void OnlyTheThreeParameterizedContentFieldsAreReadAsParameterized(string field, string expected)
+        {
+            var header = Header.Parse(ToStream(field + "\r\n\r\n"));
+
+            Assert.Equal(expected, ((UnstructuredHeaderField)header.Fields["Content-Description"].Single()).Body);
         }
 
         [Theory]

@@ -154,6 +154,28 @@ namespace Mews.Tests.Mime
             Assert.Equal(subject, Message.Parse(new MemoryStream(written.ToArray())).Subject);
         }
 
+        [Theory]
+        [InlineData("Doe, Jane")]
+        [InlineData("Dr. Who (Time Lord)")]
+        [InlineData("O'Neil [ops]: \"Jack\" \\ 1")]
+        [InlineData("Grüße aus Köln – naïve café à la crème")]
+        [InlineData("Re: Grüße aus Köln – naïve café à la crème")]
+        [InlineData("😀 Smile, Jörg! 😀 Smile, Jörg! 😀 Smile, Jörg! 😀 Smile, Jörg!")]
+        public void NamesAndSubjectsAreWrittenWithinLinesOf76AndReadBackTheSame(string text)
+        {
+            var message = new Message { Subject = text };
+            var from = new AddressListHeaderField("From");
+            from.Addresses.Add(new Address(text, "jane@example.org"));
+            message.Fields.Add(from);
+            var written = new MemoryStream();
+            message.WriteTo(written);
+            var parsed = Message.Parse(new MemoryStream(written.ToArray()));
+
+            Assert.All(Encoding.ASCII.GetString(written.ToArray()).Split('\n'), line => Assert.True(line.Length <= 77, line));
+            Assert.Equal(text, parsed.Subject);
+            Assert.Equal(new Address(text, "jane@example.org"), parsed.FromField.Addresses.Single());
+        }
+
         private sealed class RecordingVisitor : MessageVisitor
         {
             internal readonly List<string> Visits = new List<string>();
