@@ -100,7 +100,10 @@ namespace Mews.Mime {
                         break;
                     }
 
-                    partStart = lineEnd < 0 ? text.Length : lineEnd + 1;
+                    // A part begins with the boundary line's CRLF, which the header processor skips
+                    // as the end of the line before the header, so an empty line right after the
+                    // boundary ends an empty header.
+                    partStart = lineEnd < 0 ? text.Length : text[lineEnd - 1] == '\r' ? lineEnd - 1 : lineEnd + 1;
                 }
 
                 if (lineEnd < 0) {

@@ -52,9 +52,9 @@ namespace Mews.Mime
             var beginningOfLastLine = headerProcessor.ProcessFirstLine(ev);
 
             // The returned index is at the second byte of the segment and that segment begins with
-            // CR, so it held only the CRLF of an empty line: the end of the header. The Count
-            // check requires a byte after that CRLF.
-            var headerEnded = beginningOfLastLine - ev.Offset == 2 && ev.Count > 2 && ev.Array[ev.Offset] == '\r';
+            // CR, so it held only a CRLF: the next line is the empty line that ends the header, or
+            // the data end there.
+            var headerEnded = beginningOfLastLine - ev.Offset == 2 && ev.Array[ev.Offset] == '\r';
 
             if (headerEnded)
             {

@@ -65,7 +65,7 @@ namespace Mews.Tests.Mime
                 "--alt\r\nContent-Type: text/plain\r\n\r\nplain\r\n" +
                 "--alt\r\nContent-Type: text/html\r\n\r\n<p>html</p>\r\n" +
                 "--alt\r\nContent-Type: message/rfc822\r\n\r\nSubject: inner\r\n\r\ninner body\r\n" +
-                "--alt\r\nContent-Type: multipart/digest; boundary=d\r\n\r\n--d\r\nContent-ID: <p1@x>\r\n\r\nSubject: digested\r\n\r\nx\r\n--d--\r\n" +
+                "--alt\r\nContent-Type: multipart/digest; boundary=d\r\n\r\n--d\r\nContent-ID: <p1@x>\r\n\r\nSubject: digested\r\n\r\nx\r\n--d\r\n\r\nSubject: no part header\r\n\r\ny\r\n--d--\r\n" +
                 "--alt--\r\n"));
 
             var parts = ((MultipartBody)message.Body).Parts;
@@ -76,8 +76,11 @@ namespace Mews.Tests.Mime
             var inner = ((MessageBody)parts[2].Body).Message;
             Assert.Equal("inner", inner.Subject);
             Assert.Equal("inner body", ((TextBody)inner.Body).Content);
-            var digested = (MessageBody)((MultipartBody)parts[3].Body).Parts.Single().Body;
-            Assert.Equal("digested", digested.Message.Subject);
+            var digestParts = ((MultipartBody)parts[3].Body).Parts;
+            Assert.Equal(2, digestParts.Count);
+            Assert.Equal("digested", ((MessageBody)digestParts[0].Body).Message.Subject);
+            Assert.Empty(digestParts[1].Header.Fields);
+            Assert.Equal("no part header", ((MessageBody)digestParts[1].Body).Message.Subject);
         }
 
         [Theory]
@@ -103,6 +106,7 @@ namespace Mews.Tests.Mime
 
             Assert.Equal(FallbackReasonKind.UnrecognizedMultipartSubtype, body.FallbackReason.Kind);
             Assert.Equal(2, body.Parts.Count);
+            Assert.Equal(string.Empty, ((TextBody)body.Parts[0].Body).Content);
             Assert.Equal("two", ((TextBody)body.Parts[1].Body).Content);
         }
 
