@@ -465,12 +465,13 @@ namespace Mews.Application
             Icon icon;
             try
             {
-                icon = Icon.FromHandle(fileInfo.hIcon);
+                // Icon.FromHandle does not take ownership of the handle, so a copy that owns its
+                // own handle is kept for drawing.
+                icon = (Icon)Icon.FromHandle(fileInfo.hIcon).Clone();
             }
             finally
             {
-                // The native handle is destroyed whatever happens; Icon.FromHandle does not take
-                // ownership of it.
+                // The native handle is destroyed whatever happens.
                 NativeMethods.DestroyIcon(fileInfo.hIcon);
             }
             using (icon)

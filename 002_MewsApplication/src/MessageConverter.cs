@@ -367,8 +367,8 @@ namespace Mews.Application {
 
 			try {
 				// DestroyIcon runs even if FromHandle throws, so the native handle from
-				// SHGetFileInfo is released on every path.
-				icon = Icon.FromHandle(fileInfo.hIcon);
+				// SHGetFileInfo is released on every path; the clone owns a copy for drawing.
+				icon = (Icon)Icon.FromHandle(fileInfo.hIcon).Clone();
 			} finally {
 				NativeMethods.DestroyIcon(fileInfo.hIcon);
 			}
