@@ -87,12 +87,12 @@ namespace Mews.Net.Nntp.Cache
 			Message message;
 			try
 			{
-				// Any IOException, including a missing file, yields an empty message instead of an
-				// error.
+				// A missing file or folder yields an empty message instead of an error; any other
+				// IOException, such as a locked file, is thrown.
 				using (var file = File.OpenRead(GetDataFilePath(this.Host.DataDirectory, this.Id)))
 					message = Message.Parse(file);
 			}
-			catch (IOException)
+			catch (IOException e) when (e is FileNotFoundException || e is DirectoryNotFoundException)
 			{
 				// Message doesn't exist, return an empty one.
 				message = new Message();
