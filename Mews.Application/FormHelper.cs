@@ -9,12 +9,10 @@ namespace Mews.Application
         /// </summary>
         internal static DialogResult ShowDialog(Form form)
         {
-            DialogResult result;
             using (form)
             {
-                result = form.ShowDialog();
+                return form.ShowDialog();
             }
-            return result;
         }
     }
 }

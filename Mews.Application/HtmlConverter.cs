@@ -160,16 +160,16 @@ namespace Mews.Application
                 (Mime.UnstructuredHeaderField)visitable.Fields["Newsgroups"].FirstOrDefault();
             XElement groupsElement = CreateDivElement(
                 "groups",
-                newsgroups == null ? (object)null : newsgroups.Body);
+                newsgroups == null ? null : newsgroups.Body);
             var sendDate = visitable.Date;
             var sentElement = CreateDivElement(
                 "sent",
-                sendDate == null ? (object)null : sendDate.Value.ToLocalTime().ToString(
+                sendDate == null ? null : sendDate.Value.ToLocalTime().ToString(
                     "f",
                     CultureInfo.CurrentCulture));
             var fromAddress = 
                 visitable.FromField == null || visitable.FromField.Addresses.Count == 0 ? 
-                (object) null : 
+                null : 
                 visitable.FromField.Addresses[0].ToString();
             XElement fromElement = CreateDivElement("from", fromAddress);
             XElement subjectElement = CreateDivElement("subject", visitable.Subject);

@@ -188,8 +188,7 @@ namespace Mews.Net.Nntp.Cache
 			{
 				// Seeks on the table's index by Id, so the index in use must be keyed on Id first.
 				SqlCeHelper.SeekAndRead(reader, DbSeekOptions.FirstEqual, this.Id);
-				var sendStatus = (SendStatus)(int)reader[OutboundArticleNames.SendStatusColumn];
-				return sendStatus;
+				return (SendStatus)(int)reader[OutboundArticleNames.SendStatusColumn];
 			}
 		}
 

@@ -18,7 +18,7 @@ namespace Mews.Net
             client.EnqueueCommand(this);
             // The client hands back the reply of the command just queued, typed as the response
             // this command produces.
-            return (TResponse)(IResponse)client.GetResponse();
+            return (TResponse)client.GetResponse();
         }
 
         internal CommandBase()

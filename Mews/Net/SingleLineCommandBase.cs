@@ -45,7 +45,7 @@ namespace Mews.Net
                 // Parse errors from a malformed reply line become UnexpectedResponseException
                 // carrying that line's words; other exceptions pass through.
                 if (e is ArgumentException || e is FormatException || e is OverflowException)
-                    throw new ExceptionHelper(((ResponseStream)responseStream).InitialLineWords).CreateException<UnexpectedResponseException>(e);
+                    throw new ExceptionHelper(responseStream.InitialLineWords).CreateException<UnexpectedResponseException>(e);
                 throw;
             }
         }

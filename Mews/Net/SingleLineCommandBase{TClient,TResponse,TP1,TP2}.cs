@@ -19,7 +19,7 @@ namespace Mews.Net
         {
             // Word 0 is the reply code; words 1 and 2 are parsed as TP1 and TP2, and the same
             // stream carries the rest.
-            return CreateResponse(Parser<TP1>.Parse(((ResponseStream)responseStream).InitialLineWords[1]), Parser<TP2>.Parse(((ResponseStream)responseStream).InitialLineWords[2]), responseStream);
+            return CreateResponse(Parser<TP1>.Parse(responseStream.InitialLineWords[1]), Parser<TP2>.Parse(responseStream.InitialLineWords[2]), responseStream);
         }
     }
 }
