@@ -17,7 +17,7 @@ namespace Mews.Application
         WaitingForPath = 0x25,
         WaitingForPhone = 0x26,
         PhoneOff = 0x27,
-        ExclusiveConflict = 40,
+        ExclusiveConflict = 0x28,
         NoResources = 0x29,
         ConnectionLinkFailed = 0x2a,
         AuthenticationFailed = 0x2b,
