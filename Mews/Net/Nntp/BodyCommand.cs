@@ -24,9 +24,9 @@ namespace Mews.Net.Nntp
         {
         }
 
-        protected override BodyResponse CreateResponse(long p1, string p2, Stream subsequentLines)
+        protected override BodyResponse CreateResponse(long number, string messageId, Stream subsequentLines)
         {
-            return new BodyResponse(p1, p2, subsequentLines);
+            return new BodyResponse(number, messageId, subsequentLines);
         }
     }
 }
