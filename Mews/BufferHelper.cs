@@ -69,9 +69,8 @@ namespace Mews
                     "Non-negative number required.");
             }
 
-            // The subtraction is unchecked so that a huge count cannot overflow; index is already
-            // known to be at most... no, index may exceed the length, giving a negative difference
-            // that rejects any non-negative count.
+            // Subtracting, rather than adding index and count, cannot overflow; an index past the
+            // end gives a negative difference that rejects any non-negative count.
             if (unchecked(buffer.Length - index) < count)
             {
                 throw new ArgumentException(
