@@ -621,9 +621,8 @@ namespace Mews.IO
                                 byte b;
                                 if (index > 0)
                                 {
-                                    // Example: depth 2 gives five postponed bytes; 5-2=3 and 4-2=2
-                                    // yield CR? No: 4 gives CR, 3 gives LF, 2 and 1 give quote
-                                    // marks.
+                                    // Example: depth 2 gives four postponed bytes; 4 gives CR, 3
+                                    // gives LF, 2 and 1 give quote marks.
                                     switch (index - this.decodingCurrentQuoteDepth)
                                     {
                                         case 2:
